@@ -727,7 +727,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
                 ModularWeaponPartsAttachmentPoint subPoint = part.SubAttachmentPoints[i];
                 if (subPoint != null && subPoint.ModularPartPoint != null)
                 {
-                    ModularWeaponPart subPart = subPoint.ModularPartPoint.GetComponentInChildren<ModularWeaponPart>();
+                    // The part above is already hidden, so inactive objects are searched too.
+                    ModularWeaponPart subPart = subPoint.ModularPartPoint.GetComponentInChildren<ModularWeaponPart>(true);
                     if (subPart != null)
                     {
                         SilencePartAndSubParts(subPart);
@@ -1252,8 +1253,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
             }
 
             // m_lastDetectedStockPart makes the removal run once, when a stock goes away, instead
-            // of every frame.
-            if (m_lastDetectedStockPart != null)
+            // of every frame. A destroyed stock compares equal to null, so the reference is checked.
+            if ((object)m_lastDetectedStockPart != null)
             {
                 m_cachedFirearm.HasActiveShoulderStock = false;
                 m_cachedFirearm.StockPos = this.transform;
