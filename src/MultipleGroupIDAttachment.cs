@@ -380,8 +380,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
         IModularWeapon modularWeapon = null;
         // The non-generic GetComponentInParent is used so an interface type can be looked up. The
         // result is then cast to the interface.
-        var component = this.GetComponentInParent(typeof(IModularWeapon));
-        if (component != null) modularWeapon = (IModularWeapon)(object)component;
+        Component component = this.GetComponentInParent(typeof(IModularWeapon));
+        if (component != null) modularWeapon = (IModularWeapon)component;
 
         ModularFVRPhysicalObject physObj = null;
         if (modularWeapon == null)
@@ -433,8 +433,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
         if (ShiftedPoints == null || ShiftedPoints.Length == 0) return;
 
         IModularWeapon modularWeapon = null;
-        var component = this.GetComponentInParent(typeof(IModularWeapon));
-        if (component != null) modularWeapon = (IModularWeapon)(object)component;
+        Component component = this.GetComponentInParent(typeof(IModularWeapon));
+        if (component != null) modularWeapon = (IModularWeapon)component;
 
         if (modularWeapon == null || modularWeapon.AllAttachmentPoints == null) return;
 
@@ -559,8 +559,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
         if (targetGroupIds.Count == 0) return;
 
         IModularWeapon modularWeapon = null;
-        var component = this.GetComponentInParent(typeof(IModularWeapon));
-        if (component != null) modularWeapon = (IModularWeapon)(object)component;
+        Component component = this.GetComponentInParent(typeof(IModularWeapon));
+        if (component != null) modularWeapon = (IModularWeapon)component;
 
         ModularFVRPhysicalObject physObj = null;
         if (modularWeapon == null)
@@ -748,8 +748,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
         if (!m_isRelocated || m_relocatedPoints.Count == 0) return;
 
         IModularWeapon modularWeapon = null;
-        var component = this.GetComponentInParent(typeof(IModularWeapon));
-        if (component != null) modularWeapon = (IModularWeapon)(object)component;
+        Component component = this.GetComponentInParent(typeof(IModularWeapon));
+        if (component != null) modularWeapon = (IModularWeapon)component;
 
         ModularFVRPhysicalObject physObj = null;
         if (modularWeapon == null)
@@ -954,8 +954,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
     private void CleanOwnSubPointUI()
     {
         IModularWeapon modularWeapon = null;
-        var component = this.GetComponentInParent(typeof(IModularWeapon));
-        if (component != null) modularWeapon = (IModularWeapon)(object)component;
+        Component component = this.GetComponentInParent(typeof(IModularWeapon));
+        if (component != null) modularWeapon = (IModularWeapon)component;
 
         ModularFVRPhysicalObject physObj = null;
         if (modularWeapon == null)
