@@ -934,8 +934,7 @@ public class MultipleGroupIDAttachment : MonoBehaviour
             System.Reflection.FieldInfo uiScreensField = typeof(ModularWorkshopPlatform).GetField("_UIScreens", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             if (uiScreensField != null)
             {
-                Dictionary<string, GameObject> screens = uiScreensField.GetValue(platform) as Dictionary<string, GameObject>;
-                return screens;
+                return uiScreensField.GetValue(platform) as Dictionary<string, GameObject>;
             }
         }
         catch (Exception ex)
@@ -1289,8 +1288,8 @@ public class MultipleGroupIDAttachment : MonoBehaviour
         // treating them as already hooked.
         for (int i = m_hookedRequirements.Count - 1; i >= 0; i--)
         {
-            var obj = m_hookedRequirements[i] as UnityEngine.Component;
-            if (obj == null)
+            UnityEngine.Component component = m_hookedRequirements[i] as UnityEngine.Component;
+            if (component == null)
             {
                 m_hookedRequirements.RemoveAt(i);
             }
